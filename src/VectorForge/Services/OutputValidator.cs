@@ -1,0 +1,3 @@
+namespace VectorForge.Services;
+
+public enum OutputHealth { Valid, Invalid, Deferred }
