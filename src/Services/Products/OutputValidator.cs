@@ -20,17 +20,7 @@ public sealed class OutputValidator
             if (_cache.TryGetValue(path, out var cached) && cached.Length == length && cached.ModifiedUtc == modified) return cached.Health;
             using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
             bool valid;
-            if (kind == ExportKind.Jpg)
-            {
-                try
-                {
-                    var frame = new JpegBitmapDecoder(fs, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
-                    var stride = checked(frame.PixelWidth * frame.Format.BitsPerPixel + 7) / 8; var lines = Math.Min(32, frame.PixelHeight);
-                    var buffer = new byte[checked(stride * lines)]; for (var y = 0; y < frame.PixelHeight; y += lines) frame.CopyPixels(new Int32Rect(0, y, frame.PixelWidth, Math.Min(lines, frame.PixelHeight - y)), buffer, stride, 0);
-                    valid = frame.PixelWidth > 0 && frame.PixelHeight > 0;
-                }
-                catch (Exception ex) when (ex is NotSupportedException or FileFormatException or ArgumentException) { valid = false; }
-            }
+            if (kind == ExportKind.Jpg) valid = IsDecodableJpeg(fs);
             else
             {
                 var head = new byte[(int)Math.Min(length, 1024)]; fs.ReadExactly(head);
@@ -45,5 +35,18 @@ public sealed class OutputValidator
         catch (FileNotFoundException) { return OutputHealth.Invalid; }
         catch (DirectoryNotFoundException) { return OutputHealth.Deferred; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Runtime.InteropServices.COMException) { return OutputHealth.Deferred; }
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static bool IsDecodableJpeg(FileStream fs)
+    {
+        try
+        {
+            var frame = new JpegBitmapDecoder(fs, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.OnLoad).Frames[0];
+            var stride = checked(frame.PixelWidth * frame.Format.BitsPerPixel + 7) / 8; var lines = Math.Min(32, frame.PixelHeight);
+            var buffer = new byte[checked(stride * lines)]; for (var y = 0; y < frame.PixelHeight; y += lines) frame.CopyPixels(new Int32Rect(0, y, frame.PixelWidth, Math.Min(lines, frame.PixelHeight - y)), buffer, stride, 0);
+            return frame.PixelWidth > 0 && frame.PixelHeight > 0;
+        }
+        catch (Exception ex) when (ex is NotSupportedException or FileFormatException or ArgumentException) { return false; }
     }
 }

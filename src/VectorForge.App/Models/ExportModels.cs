@@ -14,7 +14,4 @@ public sealed class ExportResult
     public static ExportResult Failed(Guid id, string code, string message) => new() { JobId = id, Success = false, ErrorCode = code, ErrorMessage = message };
 }
 public sealed record FileSnapshot(long Length, DateTime ModifiedUtc);
-public enum ExportKind { Pdf, Jpg }
-public enum IllustratorSessionMode { Shared, Dedicated }
-public enum JpgSizingMode { Width, Dpi }
 public sealed record JobStatus(ExportKind Kind, string State, int Pending, string LastResult);

@@ -25,7 +25,7 @@ public static class WorkerHost
                     dynamic application = app!;
                     createdNewDocument = request.OwnedProcessId == 0 || request.SessionMode == IllustratorSessionMode.Shared;
                     var documentCount = Convert.ToInt32(application.Documents.Count);
-                    if (request.SessionMode == IllustratorSessionMode.Owned && request.OwnedProcessId > 0)
+                    if (request.SessionMode == IllustratorSessionMode.Unattended && request.OwnedProcessId > 0)
                     {
                         var identities = IllustratorSessionManager.CurrentIdentities();
                         var scriptPath = Convert.ToString(application.DoJavaScript("app.path.fsName")) ?? "";

@@ -147,7 +147,7 @@ public partial class MainWindow : Window
             var settings = AtomicJsonStore.Deserialize<AppSettings>(AtomicJsonStore.Serialize(_settingsService.Settings));
             settings.SessionMode = SessionModeComboBox.SelectedIndex == 1
                 ? IllustratorSessionMode.Shared
-                : IllustratorSessionMode.Privileged;
+                : IllustratorSessionMode.Unattended;
             settings.PdfJob.Enabled = PdfEnabledCheckBox.IsChecked == true;
             settings.PdfJob.RootPaths = ReadPaths(PdfPathsListBox);
             settings.PdfJob.ModifiedWithinHours = ParseRange(PdfHoursTextBox, "PDF 修改时间范围（小时）", 1, 24 * 3650);
