@@ -64,7 +64,6 @@ public sealed class MonitorCoordinator : IDisposable
             if (!_loops.Remove(kind, out var loop)) return;
             loop.Cancel.Cancel(); _ended[kind] = loop.Task;
         }
-        Report(kind, "已停止");
     }
 
     public void RunNow(ExportKind kind)
@@ -146,7 +145,7 @@ public sealed class MonitorCoordinator : IDisposable
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
         lock (_gate) if (_loops.GetValueOrDefault(kind) == loop) _loops.Remove(kind);
-        if (!token.IsCancellationRequested) Report(kind, "已停止");
+        Report(kind, "已停止");
     }
 
     private async Task PassAsync(ExportKind kind, MonitorJobSettings job, bool full, CancellationToken token)
