@@ -240,7 +240,11 @@ public sealed class MonitorCoordinator : IDisposable
             _exporter.Progress -= progress;
             Discard(request.WorkingPrefix, result);
         }
-        if (error is not null) Fail(kind, file, key, open, request.Attempt, stage, error, length, modified, job, stats);
+        if (error is null) return true;
+        var failure = open ?? new FailureState { SourcePath = file.FullName, Kind = kind };
+        failure.Attempts = request.Attempt; failure.Stage = stage; failure.Errors.Add(error); failure.Length = length; failure.ModifiedUtc = modified;
+        failure.NextAttemptUtc = DateTimeOffset.UtcNow.AddSeconds(job.ScanIntervalSeconds); // 代码未规定退避：下一次尝试等一个扫描间隔
+        Fail(failure, key, stats);
         return true;
     }
 
@@ -268,24 +272,22 @@ public sealed class MonitorCoordinator : IDisposable
         AddRecord(kind, output, "导出成功");
     }
 
-    private void Fail(ExportKind kind, FileInfo file, string key, FailureState? open, int attempt, string stage, string error, long length, DateTime modified, MonitorJobSettings job, ScanStatistics stats)
+    private void Fail(FailureState failure, string key, ScanStatistics stats)
     {
-        var failure = open ?? new FailureState { SourcePath = file.FullName, Kind = kind };
-        failure.Attempts = attempt; failure.Stage = stage; failure.Errors.Add(error); failure.Length = length; failure.ModifiedUtc = modified;
-        failure.NextAttemptUtc = DateTimeOffset.UtcNow.AddSeconds(job.ScanIntervalSeconds); // 代码未规定退避：下一次尝试等一个扫描间隔
-        _logger.Error($"{kind} 第 {attempt} 次导出失败：{file.FullName}；{error}");
+        var (kind, source, error) = (failure.Kind, failure.SourcePath, failure.Errors[^1]);
+        _logger.Error($"{kind} 第 {failure.Attempts} 次导出失败：{source}；{error}");
         lock (_gate)
         {
             _state.OpenFailures.Remove(key);
-            if (attempt < MaxAttempts) _state.OpenFailures[key] = failure; else _state.Failures[key] = failure;
+            if (failure.Attempts < MaxAttempts) _state.OpenFailures[key] = failure; else _state.Failures[key] = failure;
             SaveState();
         }
-        if (attempt < MaxAttempts) { AddRecord(kind, file.FullName, $"第 {attempt} 次导出失败，稍后重试：{error}"); return; }
-        try { var note = FailureNote.Write(file.FullName, kind, failure, DateTimeOffset.Now); lock (_gate) { _state.FailureNotes[key] = note; SaveState(); } }
+        if (failure.Attempts < MaxAttempts) { AddRecord(kind, source, $"第 {failure.Attempts} 次导出失败，稍后重试：{error}"); return; }
+        try { var note = FailureNote.Write(source, kind, failure, DateTimeOffset.Now); lock (_gate) { _state.FailureNotes[key] = note; SaveState(); } }
         catch (Exception ex) { _logger.Error("无法写入失败说明：" + ex.Message); }
-        _logger.WriteFailure(file.FullName, kind, failure.Errors);
+        _logger.WriteFailure(source, kind, failure.Errors);
         stats.Failed++;
-        AddRecord(kind, file.FullName, $"三次导出失败，已暂停自动重试（{FailureNote.StageLabel(stage)}）：{error}");
+        AddRecord(kind, source, $"三次导出失败，已暂停自动重试（{FailureNote.StageLabel(failure.Stage)}）：{error}");
     }
 
     private void RemoveNote(string source, ExportKind kind, string key)

@@ -29,4 +29,21 @@ public class CoordinatorFailureTests
         Assert.False(File.Exists(note));
         Assert.Empty(Directory.GetFileSystemEntries(harness.Root, "*.vectorforge-temp-*"));
     }
+
+    [Fact]
+    public async Task AttemptCountSurvivesRestart()
+    {
+        string root;
+        await using (var first = new CoordinatorHarness())
+        {
+            root = first.Root;
+            first.WriteAi("broken.ai", pdfCompatible: false);
+            first.Coordinator.Start();
+            await CoordinatorHarness.Until(() => first.Count("第 1 次导出失败") == 1);
+        }
+        await using var second = new CoordinatorHarness(job => job.RootPaths = [root]);
+        second.Coordinator.Start();
+        await CoordinatorHarness.Until(() => second.Count("三次导出失败") == 1);
+        Assert.Equal(1, second.Count("稍后重试"));
+    }
 }
