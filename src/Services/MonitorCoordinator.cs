@@ -242,8 +242,11 @@ public sealed class MonitorCoordinator : IDisposable
         }
         if (error is null) return true;
         var failure = open ?? new FailureState { SourcePath = file.FullName, Kind = kind };
-        failure.Attempts = request.Attempt; failure.Stage = stage; failure.Errors.Add(error); failure.Length = length; failure.ModifiedUtc = modified;
-        failure.NextAttemptUtc = DateTimeOffset.UtcNow.AddSeconds(job.ScanIntervalSeconds); // 代码未规定退避：下一次尝试等一个扫描间隔
+        lock (_gate)
+        {
+            failure.Attempts = request.Attempt; failure.Stage = stage; failure.Errors.Add(error); failure.Length = length; failure.ModifiedUtc = modified;
+            failure.NextAttemptUtc = DateTimeOffset.UtcNow.AddSeconds(job.ScanIntervalSeconds); // 代码未规定退避：下一次尝试等一个扫描间隔
+        }
         Fail(failure, key, stats);
         return true;
     }
@@ -264,7 +267,7 @@ public sealed class MonitorCoordinator : IDisposable
             OutputFiles = [output], LastSuccessUtc = DateTimeOffset.UtcNow,
         });
         var key = OutputMatcher.ManifestKey(file.FullName, kind);
-        lock (_gate) { _state.OpenFailures.Remove(key); _state.Failures.Remove(key); SaveState(); }
+        lock (_gate) if (_state.OpenFailures.Remove(key) | _state.Failures.Remove(key)) SaveState();
         RemoveNote(file.FullName, kind, key);
         _scanner.AcknowledgeStability(kind, file.FullName);
         stats.Succeeded++;
