@@ -50,4 +50,16 @@ public class CoordinatorExportTests
         await CoordinatorHarness.Until(() => harness.Count("导出成功") == 2);
         Assert.Equal(File.ReadAllBytes(ai), File.ReadAllBytes(Path.ChangeExtension(ai, ".pdf")));
     }
+
+    [Fact]
+    public async Task FileWaitingForStabilityIsExportedByPendingPassBeforeNextFullScan()
+    {
+        await using var harness = new CoordinatorHarness(job => job.ScanIntervalSeconds = 3600, stabilitySeconds: 1.5);
+        var ai = harness.WriteAi("settling.ai");
+        harness.Coordinator.Start();
+        await CoordinatorHarness.Until(() => harness.Statuses.Any(status => status.Pending == 1));
+        Assert.False(File.Exists(Path.ChangeExtension(ai, ".pdf")));
+        await CoordinatorHarness.Until(() => harness.Count("导出成功") == 1);
+        Assert.Contains(harness.Statuses, status => status.State == "复查待稳定文件");
+    }
 }

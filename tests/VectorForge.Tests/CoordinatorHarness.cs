@@ -13,12 +13,12 @@ sealed class CoordinatorHarness : IAsyncDisposable
     public readonly ConcurrentQueue<JobStatus> Statuses = new();
     public readonly MonitorCoordinator Coordinator;
 
-    public CoordinatorHarness(Action<MonitorJobSettings>? configure = null)
+    public CoordinatorHarness(Action<MonitorJobSettings>? configure = null, double stabilitySeconds = 0)
     {
         Settings.PdfJob = new() { Kind = ExportKind.Pdf, Enabled = true, RootPaths = [Root], ModifiedWithinHours = 24, ScanIntervalSeconds = 1 };
         configure?.Invoke(Settings.PdfJob);
         var standIn = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "IllustratorStandIn.exe" : "IllustratorStandIn");
-        Coordinator = new MonitorCoordinator(Settings, new AppLogger(), new WorkerProcessIllustratorExporter(new AppLogger(), standIn, true), TimeSpan.Zero);
+        Coordinator = new MonitorCoordinator(Settings, new AppLogger(), new WorkerProcessIllustratorExporter(new AppLogger(), standIn, true), TimeSpan.FromSeconds(stabilitySeconds));
         Coordinator.RecordAdded += (_, record) => Records.Enqueue(record);
         Coordinator.StatusChanged += (_, status) => Statuses.Enqueue(status);
     }
