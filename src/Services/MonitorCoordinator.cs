@@ -319,14 +319,14 @@ public sealed class MonitorCoordinator : IDisposable
     {
         lock (_gate)
         {
-            if (_state.Cleanup.Count == 0 && _state.Abandoned.Count == 0) return;
-            foreach (var (prefix, paths) in _state.Cleanup.ToArray()) { paths.RemoveAll(TryDelete); if (paths.Count == 0) _state.Cleanup.Remove(prefix); }
+            var removed = 0;
+            foreach (var (prefix, paths) in _state.Cleanup.ToArray()) { removed += paths.RemoveAll(TryDelete); if (paths.Count == 0) _state.Cleanup.Remove(prefix); }
             foreach (var work in _state.Abandoned.Where(work => !work.Blockers.Any(blocker => blocker.MatchesLiveProcess())).ToArray())
             {
-                work.Paths.RemoveAll(TryDelete);
+                removed += work.Paths.RemoveAll(TryDelete);
                 if (work.Paths.Count == 0) _state.Abandoned.Remove(work);
             }
-            SaveState();
+            if (removed > 0) SaveState();
         }
     }
 
@@ -347,12 +347,10 @@ public sealed class MonitorCoordinator : IDisposable
         foreach (var entry in _manifest.GetEntries(kind).Where(entry => roots.Any(root => FileSafety.UnderRoot(entry.SourcePath, root))))
         {
             var key = OutputMatcher.ManifestKey(entry.SourcePath, kind);
-            bool marked;
             lock (_gate)
             {
                 if (File.Exists(entry.SourcePath)) { if (_state.MissingSince.Remove(key)) SaveState(); continue; }
-                marked = _state.MissingSince.ContainsKey(key);
-                if (!marked) { _state.MissingSince[key] = DateTimeOffset.UtcNow; SaveState(); continue; } // 代码未规定宽限：到下一次完整扫描再确认
+                if (_state.MissingSince.TryAdd(key, DateTimeOffset.UtcNow)) { SaveState(); continue; } // 代码未规定宽限：到下一次完整扫描再确认
             }
             try { if (!FileSafety.ConfirmMissing(entry.SourcePath)) continue; }
             catch (Exception ex) { _logger.Error($"无法确认 AI 已删除：{entry.SourcePath}；{ex.Message}"); continue; }
