@@ -1,5 +1,5 @@
 // Stand-in for Adobe Illustrator behind the worker process (`VectorForge.exe --worker`, WorkerHost), which cannot run here.
-// It speaks the worker's line protocol: an ExportRequest line in, a handshake line and a result line out; it ends after a success.
+// It speaks the worker's line protocol: an ExportRequest line in, a handshake line and a result line out, request after request until its input closes.
 // PDF: an AI saved with PDF compatibility is a PDF, so its bytes become WorkingPrefix.pdf; any other AI fails as the script would.
 // Presets: the names of the *.joboptions files in the folder that VECTORFORGE_STANDIN_PRESETS names. JPG: no renderer here.
 using System.Text.RegularExpressions;
@@ -17,7 +17,6 @@ while ((line = Console.ReadLine()) != null)
     var result = request.ReadPdfPresets ? new ExportResult { JobId = request.JobId, Success = true, PdfPresets = presets! }
         : WorkerHost.ParseResponse(request.JobId, Export(request, presets!));
     Write(result);
-    if (result.Success) break;
 }
 
 static string Export(ExportRequest request, List<string> presets)

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using VectorForge.Services;
 
 namespace VectorForge.Tests;
@@ -27,5 +28,28 @@ public class WorkerHostTests
         File.WriteAllText(path, "Exploding\n");
         try { Assert.Equal("Opening", WorkerHost.ReadStage(path)); }
         finally { File.Delete(path); }
+    }
+
+    [Fact]
+    public async Task OneWorkerServesExportsBackToBack()
+    {
+        var folder = Directory.CreateTempSubdirectory("vf-worker-").FullName;
+        var standIn = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "IllustratorStandIn.exe" : "IllustratorStandIn");
+        static int[] Workers() => Process.GetProcessesByName("IllustratorStandIn").Select(process => process.Id).ToArray();
+        var before = Workers();
+        var served = new List<int>();
+        using var exporter = new WorkerProcessIllustratorExporter(new AppLogger(), standIn, true);
+        foreach (var name in new[] { "a", "b" })
+        {
+            var source = Path.Combine(folder, name + ".ai");
+            File.WriteAllBytes(source, CoordinatorHarness.Pdf(name));
+            var request = new ExportRequest { Kind = ExportKind.Pdf, SourcePath = source, WorkingPrefix = Path.Combine(folder, name + ".vectorforge-temp-x"), OwnershipFile = "" };
+            var result = await exporter.ExportAsync(request, TimeSpan.FromMinutes(1), CancellationToken.None);
+            Assert.True(result.Success, result.ErrorMessage);
+            served.AddRange(Workers().Except(before));
+        }
+        Assert.Equal(2, served.Count);
+        Assert.Single(served.Distinct());
+        await exporter.CloseAsync();
     }
 }

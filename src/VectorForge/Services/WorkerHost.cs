@@ -56,7 +56,6 @@ public static class WorkerHost
                     result.SharedInstance = createdNewDocument;
                     result.Stage = ReadStage(request.ProgressPath);
                     WriteResult(result);
-                    if (result.Success) break;
                 }
                 catch (Exception ex)
                 {
