@@ -12,13 +12,13 @@ sealed class CoordinatorHarness : IAsyncDisposable
     public readonly ConcurrentQueue<ProcessingRecord> Records = new();
     public readonly ConcurrentQueue<JobStatus> Statuses = new();
     public readonly MonitorCoordinator Coordinator;
+    public static readonly string StandIn = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "IllustratorStandIn.exe" : "IllustratorStandIn");
 
     public CoordinatorHarness(Action<MonitorJobSettings>? configure = null, double stabilitySeconds = 0)
     {
         Settings.PdfJob = new() { Kind = ExportKind.Pdf, Enabled = true, RootPaths = [Root], ModifiedWithinHours = 24, ScanIntervalSeconds = 1 };
         configure?.Invoke(Settings.PdfJob);
-        var standIn = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "IllustratorStandIn.exe" : "IllustratorStandIn");
-        Coordinator = new MonitorCoordinator(Settings, new AppLogger(), new WorkerProcessIllustratorExporter(new AppLogger(), standIn, true), TimeSpan.FromSeconds(stabilitySeconds));
+        Coordinator = new MonitorCoordinator(Settings, new AppLogger(), new WorkerProcessIllustratorExporter(new AppLogger(), StandIn, true), TimeSpan.FromSeconds(stabilitySeconds));
         Coordinator.RecordAdded += (_, record) => Records.Enqueue(record);
         Coordinator.StatusChanged += (_, status) => Statuses.Enqueue(status);
     }

@@ -34,11 +34,10 @@ public class WorkerHostTests
     public async Task OneWorkerServesExportsBackToBack()
     {
         var folder = Directory.CreateTempSubdirectory("vf-worker-").FullName;
-        var standIn = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "IllustratorStandIn.exe" : "IllustratorStandIn");
         static int[] Workers() => Process.GetProcessesByName("IllustratorStandIn").Select(process => process.Id).ToArray();
         var before = Workers();
         var served = new List<int>();
-        using var exporter = new WorkerProcessIllustratorExporter(new AppLogger(), standIn, true);
+        using var exporter = new WorkerProcessIllustratorExporter(new AppLogger(), CoordinatorHarness.StandIn, true);
         foreach (var name in new[] { "a", "b" })
         {
             var source = Path.Combine(folder, name + ".ai");
