@@ -357,7 +357,7 @@ public sealed class MonitorCoordinator : IDisposable
             foreach (var output in entry.OutputFiles)
             {
                 try { FileSafety.RequireOutput(entry.SourcePath, output, kind); if (File.Exists(output)) File.Delete(output); }
-                catch (IOException ex) { AddRecord(kind, output, ex.Message); }
+                catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { AddRecord(kind, output, ex.Message); }
             }
             _manifest.Remove(entry.SourcePath, kind);
             lock (_gate) { _state.MissingSince.Remove(key); _state.Failures.Remove(key); _state.OpenFailures.Remove(key); SaveState(); }
