@@ -161,10 +161,10 @@ public sealed class FileScanner
                 if (name.Contains(".vectorforge-temp-", StringComparison.OrdinalIgnoreCase) ||
                     name.StartsWith("vectorforge_temp_", StringComparison.OrdinalIgnoreCase)) continue;
                 FileInfo file; try { file = new FileInfo(path); } catch { continue; }
-                bool hidden;
-                try { hidden = (file.Attributes & (FileAttributes.Hidden | FileAttributes.ReparsePoint)) == 0; }
+                bool visible;
+                try { visible = (file.Attributes & (FileAttributes.Hidden | FileAttributes.ReparsePoint)) == 0; }
                 catch { continue; }
-                if (hidden)
+                if (visible)
                     yield return file;
             }
             foreach (var folder in folders)

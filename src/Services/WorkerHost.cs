@@ -8,7 +8,7 @@ public static class WorkerHost
     {
         object? app = null;
         ExportRequest? connectedRequest = null;
-        var createdNewDocument = true;
+        var sharedInstance = true;
         using var input = new StreamReader(Console.OpenStandardInput(), new System.Text.UTF8Encoding(false));
         try
         {
@@ -23,7 +23,7 @@ public static class WorkerHost
                     if (request.Shutdown) break;
                     app ??= ConnectToRunningIllustrator();
                     dynamic application = app!;
-                    createdNewDocument = request.OwnedProcessId == 0 || request.SessionMode == IllustratorSessionMode.Shared;
+                    sharedInstance = request.OwnedProcessId == 0 || request.SessionMode == IllustratorSessionMode.Shared;
                     var documentCount = Convert.ToInt32(application.Documents.Count);
                     if (request.SessionMode == IllustratorSessionMode.Unattended && request.OwnedProcessId > 0)
                     {
@@ -31,7 +31,7 @@ public static class WorkerHost
                         var scriptPath = Convert.ToString(application.DoJavaScript("app.path.fsName")) ?? "";
                         if (identities.Count != 1 || identities[0].ProcessId != request.OwnedProcessId || !IllustratorSessionManager.MatchesApplicationDirectory(scriptPath, request.OwnedExecutable!))
                         {
-                            createdNewDocument = true;
+                            sharedInstance = true;
                             ExportResult failed = ExportResult.Failed(request.JobId, "OWNERSHIP_AMBIGUOUS", $"无法确认 COM 会话属于专用进程，已停止接管。登记 PID={request.OwnedProcessId}；当前 PID={string.Join(",", identities.Select(p => p.ProcessId))}；脚本路径={scriptPath}；程序={request.OwnedExecutable}");
                             failed.SharedInstance = true;
                             WriteResult(failed);
@@ -39,7 +39,7 @@ public static class WorkerHost
                         }
                         if (documentCount > 0)
                         {
-                            createdNewDocument = true;
+                            sharedInstance = true;
                             var failed = ExportResult.Failed(request.JobId, "USER_TAKEOVER", "检测到非任务文档，已视为用户接管；等待 Illustrator 关闭");
                             failed.SharedInstance = true;
                             WriteResult(failed);
@@ -48,19 +48,19 @@ public static class WorkerHost
                     }
                     else if (documentCount > 0)
                     {
-                        createdNewDocument = true;
+                        sharedInstance = true;
                     }
-                    WriteResult(new ExportResult { JobId = request.JobId, Success = true, IsHandshake = true, SharedInstance = createdNewDocument, Stage = "Ready" });
+                    WriteResult(new ExportResult { JobId = request.JobId, Success = true, IsHandshake = true, SharedInstance = sharedInstance, Stage = "Ready" });
                     var response = Convert.ToString(application.DoJavaScript(request.ReadPdfPresets ? ExtendScriptBuilder.BuildReadPdfPresets() : ExtendScriptBuilder.Build(request))) ?? "";
                     var result = response.StartsWith("SCREEN|", StringComparison.Ordinal) ? CollectScreenOutput(request, response) : request.ReadPdfPresets ? ParsePresetsResponse(request.JobId, response) : ParseResponse(request.JobId, response);
-                    result.SharedInstance = createdNewDocument;
+                    result.SharedInstance = sharedInstance;
                     result.Stage = ReadStage(request.ProgressPath);
                     WriteResult(result);
                 }
                 catch (Exception ex)
                 {
                     var failed = ExportResult.Failed(request?.JobId ?? Guid.Empty, "WORKER_EXCEPTION", ex.Message);
-                    failed.SharedInstance = createdNewDocument;
+                    failed.SharedInstance = sharedInstance;
                     WriteResult(failed);
                     break;
                 }
@@ -74,7 +74,7 @@ public static class WorkerHost
                 {
                     dynamic remaining = app;
                     var identities = IllustratorSessionManager.CurrentIdentities();
-                    if (!createdNewDocument && connectedRequest != null && connectedRequest.OwnedProcessId > 0 && identities.Count == 1 && identities[0].ProcessId == connectedRequest.OwnedProcessId)
+                    if (!sharedInstance && connectedRequest != null && connectedRequest.OwnedProcessId > 0 && identities.Count == 1 && identities[0].ProcessId == connectedRequest.OwnedProcessId)
                     {
                         if (Convert.ToInt32(remaining.Documents.Count) == 0)
                         {
@@ -83,7 +83,7 @@ public static class WorkerHost
                         }
                         else
                         {
-                            createdNewDocument = true;
+                            sharedInstance = true;
                             WriteResult(new ExportResult { SharedInstance = true, ErrorCode = "USER_TAKEOVER" });
                         }
                     }
