@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -267,7 +266,7 @@ public partial class MainWindow : Window
 
     private void SelectPdfPreset(string value)
     {
-        var match = PdfPresetComboBox.Items.Cast<object>()
+        var match = PdfPresetComboBox.Items
             .OfType<ComboBoxItem>()
             .FirstOrDefault(item => string.Equals(item.Tag?.ToString() ?? "", value, StringComparison.OrdinalIgnoreCase));
         if (match is null && !string.IsNullOrEmpty(value))

@@ -1,4 +1,3 @@
-using VectorForge.Services;
 using System.IO;
 using System.Runtime.InteropServices;
 namespace VectorForge.Services;
@@ -127,7 +126,7 @@ public static class WorkerHost
     }
     internal static object? ConnectToRunningIllustrator()
     {
-        Guid clsid; CLSIDFromProgID("Illustrator.Application", out clsid);
+        CLSIDFromProgID("Illustrator.Application", out Guid clsid);
         var waitTimer = System.Diagnostics.Stopwatch.StartNew();
         while (true)
         {

@@ -120,7 +120,7 @@ public sealed class WorkerProcessIllustratorExporter : IIllustratorExporter, IDi
                 }
                 else
                 {
-                    Progress?.Invoke($"{StageName(ready ? WorkerHost.ReadStage(request.ProgressPath) : "Starting")} · 已用 {watch.Elapsed:mm\\:ss} · 上限 {(ready ? $"{timeout.TotalMinutes} 分钟" : "120 秒")}");
+                    Progress?.Invoke($"{StageName(ready ? WorkerHost.ReadStage(request.ProgressPath) : "Starting")} · 已用 {watch.Elapsed:mm\\:ss} · 上限 {(ready ? $"{timeout.TotalMinutes} 分钟" : $"{StartupTimeout.TotalSeconds} 秒")}");
                 }
             }
         }
