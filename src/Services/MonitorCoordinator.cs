@@ -6,7 +6,7 @@ namespace VectorForge.Services;
 public sealed class MonitorCoordinator : IDisposable
 {
     private const int MaxAttempts = 3;
-    private static readonly TimeSpan Tick = TimeSpan.FromSeconds(1); // 代码未规定轮询间隔：取 1 秒
+    private static readonly TimeSpan Tick = TimeSpan.FromSeconds(1);
     private readonly AppSettings _settings;
     private readonly AppLogger _logger;
     private readonly WorkerProcessIllustratorExporter _exporter;
@@ -245,7 +245,7 @@ public sealed class MonitorCoordinator : IDisposable
         lock (_gate)
         {
             failure.Attempts = request.Attempt; failure.Stage = stage; failure.Errors.Add(error); failure.Length = length; failure.ModifiedUtc = modified;
-            failure.NextAttemptUtc = DateTimeOffset.UtcNow.AddSeconds(job.ScanIntervalSeconds); // 代码未规定退避：下一次尝试等一个扫描间隔
+            failure.NextAttemptUtc = DateTimeOffset.UtcNow.AddSeconds(job.ScanIntervalSeconds); // 下一次尝试等一个扫描间隔
         }
         Fail(failure, key, stats);
         return true;
@@ -350,7 +350,7 @@ public sealed class MonitorCoordinator : IDisposable
             lock (_gate)
             {
                 if (File.Exists(entry.SourcePath)) { if (_state.MissingSince.Remove(key)) SaveState(); continue; }
-                if (_state.MissingSince.TryAdd(key, DateTimeOffset.UtcNow)) { SaveState(); continue; } // 代码未规定宽限：到下一次完整扫描再确认
+                if (_state.MissingSince.TryAdd(key, DateTimeOffset.UtcNow)) { SaveState(); continue; } // 到下一次完整扫描再确认删除
             }
             try { if (!FileSafety.ConfirmMissing(entry.SourcePath)) continue; }
             catch (Exception ex) { _logger.Error($"无法确认 AI 已删除：{entry.SourcePath}；{ex.Message}"); continue; }
