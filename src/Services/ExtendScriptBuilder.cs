@@ -34,6 +34,7 @@ public static class ExtendScriptBuilder
     (function () {
         {{progress}}
         var doc = null;
+        var closeFailed = "";
         var previousDoc = app.documents.length > 0 ? app.activeDocument : null;
         var previousInteraction = app.userInteractionLevel;
         try {
@@ -89,11 +90,12 @@ public static class ExtendScriptBuilder
             if (doc !== null) {
                 vfProgress("Closing");
                 try { doc.close(SaveOptions.DONOTSAVECHANGES); }
-                catch (closeError) { return "ERR|" + encodeURIComponent("CLOSE_FAILED: " + closeError.message); }
+                catch (closeError) { failedAt = "Closing"; closeFailed = "ERR|" + encodeURIComponent("CLOSE_FAILED: " + closeError.message); }
             }
             vfProgress(failedAt || "Completed");
             try { if (previousDoc !== null) previousDoc.activate(); } catch (activateError) { }
             try { app.userInteractionLevel = previousInteraction; } catch (interactionError) { }
+            if (closeFailed) return closeFailed;
         }
     }())
     """;
@@ -106,6 +108,7 @@ public static class ExtendScriptBuilder
     (function () {
         {{progress}}
         var doc = null;
+        var closeFailed = "";
         var previousDoc = app.documents.length > 0 ? app.activeDocument : null;
         var previousInteraction = app.userInteractionLevel;
         try {
@@ -161,11 +164,12 @@ public static class ExtendScriptBuilder
             if (doc !== null) {
                 vfProgress("Closing");
                 try { doc.close(SaveOptions.DONOTSAVECHANGES); }
-                catch (closeError) { return "ERR|" + encodeURIComponent("CLOSE_FAILED: " + closeError.message); }
+                catch (closeError) { failedAt = "Closing"; closeFailed = "ERR|" + encodeURIComponent("CLOSE_FAILED: " + closeError.message); }
             }
             vfProgress(failedAt || "Completed");
             try { if (previousDoc !== null) previousDoc.activate(); } catch (activateError) { }
             try { app.userInteractionLevel = previousInteraction; } catch (interactionError) { }
+            if (closeFailed) return closeFailed;
         }
     }())
     """;

@@ -82,4 +82,23 @@ public class CoordinatorControlTests
         Assert.Contains("pixelOptions.scaleTypeValue = 2400;", pixels);
         Assert.Contains("55 <= 65 ? ExportForScreensType.SE_JPEG50", pixels);
     }
+
+    [Theory]
+    [InlineData(ExportKind.Pdf)]
+    [InlineData(ExportKind.Jpg)]
+    public void ScriptRestoresIllustratorWhenClosingTheWorkingCopyFails(ExportKind kind)
+    {
+        var illustrator = new Jint.Engine().Execute("""
+            var UserInteractionLevel = { DONTDISPLAYALERTS: "none" }, SaveOptions = {}, ExportType = {};
+            function File(path) { this.fsName = path; } function PDFSaveOptions() { } function ExportOptionsJPEG() { }
+            var previous = { activate: function () { this.active = true; } };
+            var app = { userInteractionLevel: "all", PDFPresetsList: [], documents: [previous], activeDocument: previous,
+                open: function () { return { artboards: { length: 1, setActiveArtboardIndex: function () { } }, saveAs: function () { }, exportFile: function () { },
+                    close: function () { throw new Error("busy"); } }; } };
+            """);
+        var result = illustrator.Evaluate(ExtendScriptBuilder.Build(new ExportRequest { Kind = kind, SourcePath = "a.ai", WorkingPrefix = "a.vectorforge-temp-1", OwnershipFile = "" })).ToString();
+        Assert.StartsWith("ERR|CLOSE_FAILED", result);
+        Assert.Equal("all", illustrator.Evaluate("app.userInteractionLevel").ToString());
+        Assert.Equal("true", illustrator.Evaluate("previous.active === true").ToString());
+    }
 }
