@@ -197,7 +197,7 @@ public partial class MainWindow : Window
                     FileOptions.DeleteOnClose);
                 probe.WriteByte(0);
             }
-            catch (Exception) { }
+            catch (Exception ex) { throw new InvalidOperationException($"{name} 任务的监控文件夹无法写入：{root}\n{ex.Message}", ex); }
             finally { try { if (File.Exists(test)) File.Delete(test); } catch { } }
         }
     }
